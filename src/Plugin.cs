@@ -45,20 +45,25 @@ public sealed class Plugin : BaseUnityPlugin
                 return;
             }
 
-            Native.Bind();
-            BossChests.Bind();
-            Settings.Bind(Config);
-            Log = Logger;
-            patches = new Harmony(Id);
-            patches.PatchAll(typeof(Plugin).Assembly);
-            Calendar.BindVisitorCalendar(patches);
-            Logger.LogInfo("One More Dawn active on 0.8.070.");
+            Activate();
         }
         catch (Exception exception)
         {
             patches?.UnpatchSelf();
             Logger.LogError($"One More Dawn could not bind the native game hooks. {exception}");
         }
+    }
+
+    internal void Activate()
+    {
+        Native.Bind();
+        BossChests.Bind();
+        Settings.Bind(Config);
+        Log = Logger;
+        patches = new Harmony(Id);
+        patches.PatchAll(typeof(Plugin).Assembly);
+        Calendar.BindVisitorCalendar(patches);
+        Logger.LogInfo("One More Dawn active on 0.8.070.");
     }
 
     private void OnDestroy()
@@ -112,7 +117,7 @@ internal sealed class ExtendedDay
 
 internal static class NativeIL
 {
-    internal static List<CodeInstruction> InsertAfter(IEnumerable<CodeInstruction> instructions,
+    internal static List<CodeInstruction> InsertAfter(this IEnumerable<CodeInstruction> instructions,
         Func<CodeInstruction, bool> matches, params CodeInstruction[] additions)
     {
         List<CodeInstruction> code = instructions.ToList();
@@ -129,7 +134,7 @@ internal static class NativeIL
         return anchor;
     }
 
-    internal static IEnumerable<CodeInstruction> ReplaceCall(IEnumerable<CodeInstruction> instructions,
+    internal static IEnumerable<CodeInstruction> ReplaceCall(this IEnumerable<CodeInstruction> instructions,
         MethodInfo original, MethodInfo replacement)
     {
         List<CodeInstruction> code = instructions.ToList();
