@@ -24,6 +24,7 @@ namespace UnityEngine
         /// </summary>
         public static void Destroy(Object value)
         {
+            if (!value) return;
             if (value is GameObject gameObject) gameObject.Destroy();
             else if (value is Component component && component.gameObject.components.Remove(component)) component.Destroy();
         }

@@ -1,6 +1,5 @@
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using OneMoreDawn;
 using SuperFantasyKingdom;
 using SuperFantasyKingdom.Spawner;
 using System;
