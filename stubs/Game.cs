@@ -4,7 +4,6 @@
 // non-public stays so; fields that the host's scene fills are internal, for the builder in Scene.cs.
 using SuperFantasyKingdom.Clickable;
 using SuperFantasyKingdom.Spawner;
-using SuperFantasyKingdom.UI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
