@@ -1,4 +1,3 @@
-using BepInEx;
 using HarmonyLib;
 using SuperFantasyKingdom;
 using SuperFantasyKingdom.Clickable;
@@ -6,16 +5,11 @@ using SuperFantasyKingdom.Mapper;
 using SuperFantasyKingdom.Spawner;
 using SuperFantasyKingdom.UI;
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace OneMoreDawn;

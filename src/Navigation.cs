@@ -1,17 +1,11 @@
-using BepInEx;
-using HarmonyLib;
 using SuperFantasyKingdom;
 using SuperFantasyKingdom.Clickable;
 using SuperFantasyKingdom.Mapper;
 using SuperFantasyKingdom.Spawner;
 using SuperFantasyKingdom.UI;
 using System;
-using System.Linq;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.EventSystems;
 using UnityEngine.Localization.Components;
 using UnityEngine.UI;

@@ -6,7 +6,6 @@ using SuperFantasyKingdom.Mapper;
 using SuperFantasyKingdom.Spawner;
 using SuperFantasyKingdom.UI;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -14,11 +13,7 @@ using System.Reflection;
 using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using TMPro;
 using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace OneMoreDawn;
 

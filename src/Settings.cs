@@ -1,20 +1,5 @@
-using BepInEx;
 using BepInEx.Configuration;
-using HarmonyLib;
-using SuperFantasyKingdom;
-using SuperFantasyKingdom.Clickable;
-using SuperFantasyKingdom.Mapper;
-using SuperFantasyKingdom.Spawner;
-using SuperFantasyKingdom.UI;
 using System;
-using System.Linq;
-using System.Reflection.Emit;
-using System.Runtime.CompilerServices;
-using TMPro;
-using UnityEngine;
-using UnityEngine.Events;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
 
 namespace OneMoreDawn;
 
