@@ -75,7 +75,7 @@ namespace OneMoreDawn
             int day = ExtendedDay.Today;
             // Gives the campaign's final boss a one-boss sequence so the defeat handling below can
             // stop the horde. An existing sequence is left untouched.
-            if (day == 29 && ExtendedDay.Campaign && __0.IsFinalBoss())
+            if (day == Progression.Finale && ExtendedDay.Campaign && __0.IsFinalBoss())
             {
                 var today = ExtendedDay.Get(DaytimeManager.Instance);
                 if (today.Bosses != null) return;
@@ -119,7 +119,7 @@ namespace OneMoreDawn
             // Only the first accepted defeat goes on to the native handler.
             if (!today.Bosses.TryDefeat(__0)) return false;
 
-            if (ExtendedDay.Today == 29)
+            if (ExtendedDay.Today == Progression.Finale)
             {
                 today.HordeStopped = true;
                 // Zeroing the remaining count stops the horde from spawning.

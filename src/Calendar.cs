@@ -120,7 +120,7 @@ namespace OneMoreDawn
 
             var navigation = __instance.GetComponent<CalendarNavigation>();
             // Days 1–28 keep the native tooltip.
-            if (navigation == null || (__0 >= 1 && __0 <= 28)) return true;
+            if (navigation == null || (__0 >= 1 && __0 <= CalendarPage.Length)) return true;
             int index = __0 - navigation.FirstDay;
             // Dates outside the current page show no tooltip and skip the original.
             if (index < 0 || index >= ___calendarDays.childCount) return false;

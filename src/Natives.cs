@@ -24,14 +24,14 @@ internal static class Native
     {
         Remaining = Field<MonsterSpawner, int>("m_MonstersToSpawn");
         Overtime = Field<DaytimeManager, bool>("m_Overtime");
-        OraclePositions = Field<Oracle, UnityEngine.Vector3[]>("positions");
+        OraclePositions = Field<Oracle, Vector3[]>("positions");
         StartBoss = VoidMethod<BossSpawner>("OnDayStart", typeof(int));
         SetWaveQuota = VoidMethod<MonsterSpawner>("SetMonstersToSpawn");
     }
 
     private static MethodInfo VoidMethod<Owner>(string name, params Type[] arguments)
     {
-        MethodInfo method = typeof(Owner).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic, null, arguments, null);
+        MethodInfo method = typeof(Owner).GetMethod(name, PrivateInstance, null, arguments, null);
         if (method?.ReturnType != typeof(void)) throw new InvalidOperationException($"Unexpected method {typeof(Owner).Name}.{name}.");
         return method;
     }

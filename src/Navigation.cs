@@ -29,7 +29,7 @@ internal sealed class CalendarNavigation : MonoBehaviour
         calendar = overlay; grid = cells; today = day;
         if (nativeArt == null)
         {
-            nativeArt = new bool[Math.Min(grid.childCount, 28)];
+            nativeArt = new bool[Math.Min(grid.childCount, CalendarPage.Length)];
             for (int index = 0; index < nativeArt.Length; index++)
                 nativeArt[index] = grid.GetChild(index).Find("Image")?.gameObject.activeSelf == true;
         }
@@ -66,7 +66,7 @@ internal sealed class CalendarNavigation : MonoBehaviour
             if (day == 0) continue;
             TextMeshProUGUI number = cell.Find("Day").GetComponent<TextMeshProUGUI>();
             number.text = day.ToString();
-            number.color = day == today ? Color.yellow : day % 7 == 0 ? Color.red : Color.white;
+            number.color = day == today ? Color.yellow : day % WeekLength == 0 ? Color.red : Color.white;
             cell.Find("Image")?.gameObject.SetActive(FirstDay == 1 && nativeArt[index]);
         }
         if (footer == null) return;
