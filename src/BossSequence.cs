@@ -17,6 +17,7 @@ namespace OneMoreDawn
         internal int Total { get; }
         internal int Finished => finished.Count;
         internal bool Complete => Finished >= Total;
+        internal bool Reinforced => reinforced.Count > 0;
 
         /// <summary>
         /// A next boss is due: every begun boss is finished and not all are.

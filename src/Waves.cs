@@ -8,11 +8,6 @@ namespace OneMoreDawn
     internal static class Waves
     {
         /// <summary>
-        /// The sequence whose boss last called reinforcements.
-        /// </summary>
-        private static BossSequence<Boss> reinforced;
-
-        /// <summary>
         /// On later days the quota the native just set is the native minimum. A boss's reinforcements
         /// take their share of the day's extended base wave; other days grow from the minimum.
         /// </summary>
@@ -35,10 +30,9 @@ namespace OneMoreDawn
             today.PreparingBossWave = true;
             Native.SetWaveQuota.Invoke(MonsterSpawner.Instance, null);
             today.PreparingBossWave = false;
-            reinforced = today.Bosses;
         }
 
         internal static bool HasBossReinforcements(BossSequence<Boss> bosses)
-            => bosses == reinforced && MonsterSpawner.Instance.GetMonstersToSpawn() > 0;
+            => bosses.Reinforced && MonsterSpawner.Instance.GetMonstersToSpawn() > 0;
     }
 }
